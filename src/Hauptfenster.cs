@@ -357,7 +357,7 @@ internal sealed class Hauptfenster : Form, IHost
         // Passing WM_NCLBUTTONDOWN with a hit-test code lets Windows run its own move or resize
         // loop. The mouse capture must be released first, or the system loop never gets the
         // button.
-        SendMessage(Handle, WM_NCLBUTTONDOWN, ht, IntPtr.Zero);
+        SendMessage(Handle, WM_NCLBUTTONDOWN, (IntPtr)ht, IntPtr.Zero);
     }
 
     // Randloses Fenster: Rand und Schatten lassen, Titelbalken weg.
@@ -572,7 +572,7 @@ internal sealed class Hauptfenster : Form, IHost
     }
 
     // ===== IHost =====
-    public string Exe => Environment.ProcessPath ?? Application.ExecutablePath;
+    public string Exe => Application.ExecutablePath;
 
     public void Oeffnen(string ziel)
     {
@@ -585,10 +585,10 @@ internal sealed class Hauptfenster : Form, IHost
     public bool Admin => admin;
 
     /// <summary>Ein Ordner zum Wählen, mit dem Vorschlag als Ausgangspunkt.</summary>
-    public string? OrdnerWaehlen(string vorschlag) => Invoke(() =>
+    public string? OrdnerWaehlen(string vorschlag) => (string?)Invoke(() =>
     {
-        using var dialog = new FolderBrowserDialog { UseDescriptionForTitle = true, Description = "LANVEDOR System Cleaner", ShowNewFolderButton = true };
-        try { if (vorschlag != "" && Directory.Exists(vorschlag)) dialog.InitialDirectory = vorschlag; } catch { }
+        using var dialog = new FolderBrowserDialog { Description = "LANVEDOR System Cleaner", ShowNewFolderButton = true };
+        try { if (vorschlag != "" && Directory.Exists(vorschlag)) dialog.SelectedPath = vorschlag; } catch { }
         return dialog.ShowDialog(this) == DialogResult.OK ? dialog.SelectedPath : null;
     });
 
