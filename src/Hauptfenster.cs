@@ -100,10 +100,11 @@ internal sealed class Hauptfenster : Form, IHost
         {
             var war = WindowState;
             // Starting in the tray: the window is briefly minimised and left out of the taskbar,
-            // so it does not flash. After Shown it is hidden and its state put back.
+            // so it does not flash. After Shown it is hidden and its state put back; Nachvorn
+            // brings the taskbar entry back (set on a hidden window, Mono would show it).
             WindowState = FormWindowState.Minimized;
             ShowInTaskbar = false;
-            Shown += (_, _) => { Hide(); WindowState = war; ShowInTaskbar = true; };
+            Shown += (_, _) => { Hide(); WindowState = war; };
         }
         else Shown += (_, _) => Nachvorn();
     }
