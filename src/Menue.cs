@@ -10,15 +10,12 @@ internal sealed class Menue : ProfessionalColorTable
     public Color Akzent { get; set; } = Color.FromArgb(0x18, 0xC8, 0xFF);
 
     public override Color ToolStripDropDownBackground => Hg;
-    public override Color ImageMarginGradientBegin => Hg;
-    public override Color ImageMarginGradientMiddle => Hg;
-    public override Color ImageMarginGradientEnd => Hg;
     public override Color MenuBorder => Akzent;
     public override Color MenuItemBorder => Akzent;
     public override Color MenuItemSelected => Akzent;
     public override Color SeparatorDark => Akzent;
 
-    public static ContextMenuStrip Neu(Menue farben) => new() { Renderer = new Maler(farben) };
+    public static ContextMenuStrip Neu(Menue farben) => new() { Renderer = new Maler(farben), ShowImageMargin = false };
 
     public static ToolStripMenuItem Eintrag(string text, EventHandler klick, bool fett = false)
     {

@@ -141,8 +141,7 @@ public sealed class Dienst
 
     internal static bool Neuer(string version) => Version.Parse(version) > Eigene;
 
-    /// <summary>Lädt den Installer ins Temp-Verzeichnis, startet ihn und beendet das Programm,
-    /// damit er es ersetzen kann.</summary>
+    /// <summary>Lädt den Installer ins Temp-Verzeichnis, startet ihn und beendet das Programm.</summary>
     private async Task UpdateInstallieren()
     {
         var datei = (string)(await UpdatePruefen())["datei"]!;

@@ -1,7 +1,5 @@
-// Attrappe für WebView2 (Microsoft.Web.WebView2), das es nur unter Windows gibt: nur die Teile,
-// die Hauptfenster nutzt. Die Seite zeigt hier ein Browser (etwa Debians chromium): die Attrappe
-// lauscht auf 127.0.0.1 (Port aus NORRIREX_PORT, sonst 8470), liefert jede Anfrage über
-// WebResourceRequested aus und gibt der Seite window.chrome.webview.
+// Attrappe für WebView2, das es nur unter Windows gibt, mit den Teilen, die Hauptfenster nutzt: ein Browser
+// zeigt die Seite von 127.0.0.1 (Port NORRIREX_PORT, sonst 8470), jede Anfrage geht über WebResourceRequested.
 using System.Drawing;
 using System.Net;
 using System.Text;
@@ -26,10 +24,7 @@ namespace Microsoft.Web.WebView2.Core
 {
     public enum CoreWebView2WebResourceContext { All }
 
-    public class CoreWebView2EnvironmentOptions(string argumente)
-    {
-        public string AdditionalBrowserArguments { get; } = argumente;
-    }
+    public class CoreWebView2EnvironmentOptions(string argumente);
 
     public class CoreWebView2Environment
     {
@@ -86,8 +81,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public class CoreWebView2
     {
-        // Gibt der Seite window.chrome.webview: postMessage schickt an /_webview, und dieselbe
-        // Adresse liefert (lang abgefragt) die Nachrichten des Programms als "message"-Ereignis.
+        // window.chrome.webview: postMessage schickt an /_webview, dort holt die Seite auch die Nachrichten ab.
         private const string Skript = "<script>(()=>{const h=[];window.chrome={webview:{postMessage:m=>fetch('/_webview',{method:'POST',body:m}),"
             + "addEventListener:(t,f)=>t=='message'&&h.push(f)}};(async()=>{for(;;){try{const r=await fetch('/_webview');"
             + "for(const data of await r.json())h.forEach(f=>f({data}))}catch(e){await new Promise(r=>setTimeout(r,1000))}}})()})()</script>";
