@@ -503,9 +503,9 @@ internal sealed class Hauptfenster : Form, IHost
                 {
                     updateGemeldet = version;
                     meldungUpdate = true;
-                    var en2 = dienst.Einstellungen.Text("sprache", "de") == "en";
+                    var en = dienst.Einstellungen.Text("sprache", "de") == "en";
                     symbol.ShowBalloonTip(8000, "LANVEDOR System Cleaner",
-                        en2 ? "Version " + version + " is available. Click here to update."
+                        en ? "Version " + version + " is available. Click here to update."
                         : "Version " + version + " ist da. Hier klicken zum Aktualisieren.",
                         ToolTipIcon.Info);
                 }
