@@ -126,13 +126,13 @@ internal sealed class Hauptfenster : Form, IHost
             // Created and Renamed can both report the same file. Whichever event comes second
             // finds the file gone and does nothing.
             if (!File.Exists(pfad)) return;
-            var wurf = JsonNode.Parse(File.ReadAllText(pfad)) as JsonObject;
+            var aufruf = JsonNode.Parse(File.ReadAllText(pfad)) as JsonObject;
             File.Delete(pfad);
             Nachvorn();
-            if (wurf != null && ((string?)wurf["aktion"] ?? "") != "")
+            if (aufruf != null && ((string?)aufruf["aktion"] ?? "") != "")
             {
                 // Die Aktion geht an die Oberfläche.
-                Senden(System.Text.Json.JsonSerializer.Serialize(new { e = "aufruf", d = wurf }));
+                Senden(System.Text.Json.JsonSerializer.Serialize(new { e = "aufruf", d = aufruf }));
             }
         }
         catch { }
@@ -317,9 +317,9 @@ internal sealed class Hauptfenster : Form, IHost
                 bereit = true;
                 // The start request is handed out only once, then cleared, so a page reload does
                 // not run the same task again.
-                var wurf = ersterAufruf;
+                var aufruf = ersterAufruf;
                 ersterAufruf = null;
-                return new { max = WindowState == FormWindowState.Maximized, admin, wurf };
+                return new { max = WindowState == FormWindowState.Maximized, admin, aufruf };
             case "min": WindowState = FormWindowState.Minimized; break;
             case "max": WindowState = WindowState == FormWindowState.Maximized ? FormWindowState.Normal : FormWindowState.Maximized; break;
             case "zu": Close(); break;

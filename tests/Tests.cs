@@ -48,7 +48,7 @@ public class FensterTests
     {
         using var app = new App();
         var p = await app.Oeffnen("--aktion scannen");
-        Assert.Equal("scannen", (string?)(await app.Ruf("fenster.bereit"))!["wurf"]!["aktion"]);
+        Assert.Equal("scannen", (string?)(await app.Ruf("fenster.bereit"))!["aufruf"]!["aktion"]);
         Assert.True(app.Starten("--aktion scannen").WaitForExit(20000));
         var aufruf = await app.Warten(o => (string?)o["e"] == "aufruf");
         Assert.Equal("scannen", (string?)aufruf["d"]!["aktion"]);
