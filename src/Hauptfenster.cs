@@ -241,8 +241,8 @@ internal sealed class Hauptfenster : Form, IHost
         // slashes, so names with backslashes also match.
         var pfad = new Uri(e.Request.Uri).AbsolutePath.TrimStart('/');
         if (pfad == "") pfad = "index.html";
-        var ordner = typeof(Hauptfenster).Assembly;
-        var name = ordner.GetManifestResourceNames().FirstOrDefault(n => n.Replace('\\', '/') == "ui/" + pfad);
+        var assembly = typeof(Hauptfenster).Assembly;
+        var name = assembly.GetManifestResourceNames().FirstOrDefault(n => n.Replace('\\', '/') == "ui/" + pfad);
         if (name == null)
         {
             e.Response = web.CoreWebView2.Environment.CreateWebResourceResponse(null, 404, "Not Found", "");
@@ -262,7 +262,7 @@ internal sealed class Hauptfenster : Form, IHost
         // no-store keeps WebView2 from caching the embedded files, so every load reads the files
         // that ship with the running exe.
         e.Response = web.CoreWebView2.Environment.CreateWebResourceResponse(
-            ordner.GetManifestResourceStream(name), 200, "OK", "Content-Type: " + art + "\nCache-Control: no-store");
+            assembly.GetManifestResourceStream(name), 200, "OK", "Content-Type: " + art + "\nCache-Control: no-store");
     }
 
     private void Nachricht(object? s, CoreWebView2WebMessageReceivedEventArgs e)
