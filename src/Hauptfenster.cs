@@ -281,15 +281,10 @@ internal sealed class Hauptfenster : Form, IHost
             // "fenster.max" becomes "max".
             var w = m[8..];
             var p = o["p"] as JsonObject ?? new JsonObject();
-            var ergebnis = Fenster(w, p);
-            Senden(System.Text.Json.JsonSerializer.Serialize(new { id, ok = true, wert = ergebnis }));
+            Senden(System.Text.Json.JsonSerializer.Serialize(new { id, ok = true, wert = Fenster(w, p) }));
             return;
         }
-        _ = Task.Run(async () =>
-        {
-            var antwort = await dienst.Aufruf(roh);
-            Senden(antwort);
-        });
+        _ = Task.Run(async () => Senden(await dienst.Aufruf(roh)));
     }
 
     private void Senden(string json)
