@@ -77,8 +77,6 @@ internal sealed class Hauptfenster : Form, IHost
         try
         {
             Directory.CreateDirectory(Start.Aufrufordner);
-            // Files left over from an earlier run are deleted first, so the watcher does not
-            // report them again as new requests.
             foreach (var alte in Directory.GetFiles(Start.Aufrufordner))
             {
                 try { File.Delete(alte); } catch { }
