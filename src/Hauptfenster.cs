@@ -586,7 +586,7 @@ internal sealed class Hauptfenster : Form, IHost
         return dialog.ShowDialog(this) == DialogResult.OK ? dialog.SelectedPath : null;
     });
 
-    // ===== IO =====
+    // ===== Symbol =====
     internal static Icon Symbol(int groesse)
     {
         using var s = typeof(Hauptfenster).Assembly.GetManifestResourceStream("lanvedor-system-cleaner.ico");
