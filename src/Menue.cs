@@ -6,8 +6,8 @@ namespace NorriRex;
 /// vor jedem Öffnen gesetzt.</summary>
 internal sealed class Menue : ProfessionalColorTable
 {
-    public Color Hg { get; set; } = Color.FromArgb(0x07, 0x0d, 0x16);
-    public Color Akzent { get; set; } = Color.FromArgb(0x18, 0xC8, 0xFF);
+    public Color Hg { get; set; }
+    public Color Akzent { get; set; }
 
     public override Color ToolStripDropDownBackground => Hg;
     public override Color MenuBorder => Akzent;
